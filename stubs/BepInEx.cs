@@ -150,7 +150,7 @@ namespace BepInEx.Configuration
             catch (Exception) { } // a value that does not read keeps the default, as BepInEx does
         }
 
-        internal override string Serialized { get { return Convert.ToString(value, CultureInfo.InvariantCulture); } }
+        internal override string Serialized { get { return value is bool ? value.ToString().ToLowerInvariant() : Convert.ToString(value, CultureInfo.InvariantCulture); } }
     }
 
     public class ConfigFile
