@@ -34,10 +34,15 @@ namespace Tests
     {
         protected GameTest()
         {
-            if (Screen().Contains("[Close]")) Click("Close");
-            GUI.FocusControl("");
+            Localization.instance.SetLanguage("English");
             Entry<CustomRecipesPlugin.LangSetting>("LanguageSetting").Value = CustomRecipesPlugin.LangSetting.English;
             Entry<float>("UiScale").Value = 1f;
+            GUI.FocusControl("");
+            if (Frame().Contains("[Revert changes]"))
+            {
+                Click("Revert changes");
+                Click("Close");
+            }
             Entry<bool>("AutoDiscover").Value = true;
             SetData("");
         }
@@ -71,13 +76,11 @@ namespace Tests
             return Frame();
         }
 
-        // from the hub, with unsaved edits of earlier tests dropped
         protected static string OpenMenu()
         {
             ModHubAPI.OpenHub();
             Frame();
-            Click("Recipes");
-            return Click("Revert changes");
+            return Click("Recipes");
         }
 
         protected static List<Recipe> Custom()
