@@ -387,7 +387,7 @@ namespace CustomRecipes
                 string tag = "Recipe #" + (i + 1);
 
                 string itemName = Clean(d.Item);
-                if (itemName.Length == 0) { status[i] = "err_no_item"; continue; }
+                if (itemName.Length == 0) { status[i] = "err_no_item"; Log.LogWarning(tag + ": " + StatusText(status[i], Lang.English)); continue; }
                 GameObject prefab = db.GetItemPrefab(itemName);
                 ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                 if (item == null) { status[i] = "err_item|" + itemName; Log.LogWarning(tag + ": " + StatusText(status[i], Lang.English)); continue; }

@@ -56,6 +56,7 @@ namespace Tests
             string log = Log(() => SetData("1||1|forge|1|0|Wood:1:0#1|Nope|1|forge|1|0|Wood:1:0#1|Iron|1|sawmill|1|0|Wood:1:0" +
                                            "#1|Iron|1|forge|1|0|Nope2:1:0#1|Iron|1|forge|1|0|#0|Iron|1|forge|1|0|Wood:1:0"));
             Assert.Empty(Custom());
+            Assert.Contains("Recipe #1: no item selected", log);
             Assert.Contains("item 'Nope' not found", log);
             Assert.Matches("station 'sawmill' not found. Available: .*piece_artisanstation.*piece_magetable", log);
             Assert.Contains("ingredient 'Nope2' not found", log);
