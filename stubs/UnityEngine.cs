@@ -201,7 +201,7 @@ namespace UnityEngine
         public static int height = 1080;
     }
 
-    public enum KeyCode { None, Escape, Return }
+    public enum KeyCode { None, Escape }
 
     public static class Input
     {
@@ -239,7 +239,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
         public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
         public void Apply() { }
     }
 
