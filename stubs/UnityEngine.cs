@@ -123,14 +123,17 @@ namespace UnityEngine
             if (m != null) m.Invoke(c, BindingFlags.DoNotWrapExceptions, null, null, null);
         }
 
-        private static MethodInfo Find(System.Type t, string message)
+        private static readonly Dictionary<string, MethodInfo> found = new Dictionary<string, MethodInfo>();
+
+        // looked up once per type and message, then each frame from the cache
+        private static MethodInfo Find(System.Type type, string message)
         {
-            for (; t != null; t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
-                if (m != null) return m;
-            }
-            return null;
+            string key = type.AssemblyQualifiedName + ":" + message;
+            MethodInfo m;
+            if (found.TryGetValue(key, out m)) return m;
+            for (System.Type t = type; t != null && m == null; t = t.BaseType)
+                m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
+            return found[key] = m;
         }
     }
 
