@@ -90,6 +90,7 @@ namespace CustomRecipes
             public bool Replace;
             public List<Ing> Ings = new List<Ing>();
             public bool Expanded;
+            public int Saved = -1; // place in the saved list, whose statuses the card shows
         }
 
         private class Ing
@@ -339,6 +340,7 @@ namespace CustomRecipes
                     Station = parts[3],
                     MinLevel = Mathf.Clamp(ParseInt(parts[4], 1), 1, 10),
                     Replace = parts[5] == "1",
+                    Saved = result.Count,
                 };
                 foreach (string ing in parts[6].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
@@ -1267,6 +1269,7 @@ namespace CustomRecipes
         private static void Save()
         {
             string data = Serialize(working);
+            for (int i = 0; i < working.Count; i++) working[i].Saved = i;
             dirty = false;
             if (RecipesData.Value != data) RecipesData.Value = data;
             else Apply();
@@ -1308,7 +1311,7 @@ namespace CustomRecipes
                 Enqueue(() => d.Expanded = open);
             }
 
-            string st = idx < status.Count ? status[idx] : null;
+            string st = d.Saved >= 0 && d.Saved < status.Count ? status[d.Saved] : null;
             string statusText;
             GUIStyle statusStyle;
             if (!d.Enabled)

@@ -67,6 +67,15 @@ namespace Tests
             Click("Delete");
             Click("Save and apply *");
             Assert.Equal("0|IronNails|999|workbench|1|1|Wood:4:0", Data());
+
+            // a card keeps its own status when cards before it go or come
+            SetData("1|Nope|1|forge|1|0|Wood:1:0#1|IronNails|1|forge|1|0|Iron:1:0");
+            Frame();
+            Click("Nope");
+            Click("Delete");
+            string screen = Click("+ New recipe");
+            Assert.DoesNotContain("not found", screen);
+            Assert.Contains("]  not saved", screen);
         }
 
         [Fact]
