@@ -123,17 +123,16 @@ namespace UnityEngine
             if (m != null) m.Invoke(c, BindingFlags.DoNotWrapExceptions, null, null, null);
         }
 
-        private static readonly Dictionary<string, MethodInfo> found = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(System.Type, string), MethodInfo> found = new Dictionary<(System.Type, string), MethodInfo>();
 
         // looked up once per type and message, then each frame from the cache
         private static MethodInfo Find(System.Type type, string message)
         {
-            string key = type.AssemblyQualifiedName + ":" + message;
             MethodInfo m;
-            if (found.TryGetValue(key, out m)) return m;
+            if (found.TryGetValue((type, message), out m)) return m;
             for (System.Type t = type; t != null && m == null; t = t.BaseType)
                 m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
-            return found[key] = m;
+            return found[(type, message)] = m;
         }
     }
 
@@ -234,14 +233,13 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color[] pixels;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            pixels = new Color[width * height];
         }
-        public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
+        // nothing draws pixels: nothing to keep
+        public void SetPixels(Color[] colors) { }
         public void Apply() { }
     }
 
