@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace CustomRecipes
 {
-    [BepInPlugin("user.valheim.customrecipes", "Custom Recipes", "2.3.0")]
+    [BepInPlugin(Guid, ModName, Version)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("fentafen.modhub", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
