@@ -1280,10 +1280,9 @@ namespace CustomRecipes
         //  Card of one recipe: a square item slot, a name and an arrow - all clickable
         // ------------------------------------------------------------------
 
-        private static void DrawRecipe(int i)
+        private static void DrawRecipe(int idx)
         {
-            RecipeDef d = working[i];
-            int idx = i;
+            RecipeDef d = working[idx];
             string itemName = Clean(d.Item);
 
             GUILayout.BeginVertical(cardStyle);
@@ -1630,10 +1629,9 @@ namespace CustomRecipes
                 Rect cell = new Rect(box.x + (i % cols) * cellW + 2f, box.y + (i / cols) * 50f + 2f, cellW - 4f, 46f);
                 if (GUI.Button(cell, GUIContent.none, cardBtnStyle))
                 {
-                    ItemEntry chosen = it;
                     Enqueue(() =>
                     {
-                        setter(chosen.Prefab);
+                        setter(it.Prefab);
                         dirty = true;
                         activeField = null;
                         suggKey = null;
