@@ -785,10 +785,10 @@ namespace CustomRecipes
         private static void RPC_Submit(long sender, string data)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
-            if (string.IsNullOrEmpty(data) && data != "") return;
-            if (data != null && data.Length > 500000) return; // protection from nonsense
+            if (data == null) return;
+            if (data.Length > 500000) return; // protection from nonsense
             if (!IsSenderAdmin(sender)) { Log.LogWarning("Ignored a recipe update from a player who is not an admin (id " + sender + ")."); return; }
-            ServerPublish(data ?? "");
+            ServerPublish(data);
         }
 
         private static void RPC_Apply(long sender, string data)
